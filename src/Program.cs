@@ -35,6 +35,8 @@ namespace RalvaRio
                     Thread th = new Thread(new ThreadStart(() => { SendHttpWebRequest(line); }));
                     th.Start();
                 }
+                else
+                    break;
             }
         }
 

@@ -123,5 +123,12 @@ namespace RalvaRio.Tests
             AssertPrinted("line doesn't match : not a request");
             AssertPrinted("ERROR: Got bad timeout value");
         }
+
+        [Fact]
+        public void ClosingTheRequestPipeEndsTheLoop()
+        {
+            requests.Dispose();
+            Assert.True(program.WaitForExit(10000));
+        }
     }
 }
