@@ -48,13 +48,33 @@ namespace RalvaRio
                 string id = lineparts[0];
                 string url = lineparts[1];
                 string timeout = lineparts[2];
-                int seconds = int.Parse(timeout);
+                int seconds;
+                if (!int.TryParse(timeout, out seconds))
+                    seconds = -1;
                 string headerstr = lineparts[3];
-                byte[] postdata = Convert.FromBase64String(lineparts[4]);
+                byte[] postdata;
+                try
+                {
+                    postdata = Convert.FromBase64String(lineparts[4]);
+                }
+                catch (FormatException)
+                {
+                    Console.WriteLine("ERROR: Got bad post data from string \"" + lineparts[4] + "\".");
+                    return;
+                }
 
-                NamedPipeServerStream respond = new NamedPipeServerStream("ME-WebPipe-" + id);
+                using NamedPipeServerStream respond = new NamedPipeServerStream("ME-WebPipe-" + id);
 
-                HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
+                HttpWebRequest httpWebRequest;
+                try
+                {
+                    httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
+                }
+                catch (Exception excep)
+                {
+                    Console.WriteLine("ERROR: Got bad url \"" + url + "\". " + excep.Message);
+                    return;
+                }
 
                 TimeSpan timeoutspan = TimeSpan.FromSeconds(seconds);
                 if((int)timeoutspan.TotalMilliseconds >= 0)
@@ -80,18 +100,25 @@ namespace RalvaRio
                         if (split != null && split.Length == 2)
                         {
                             string headerValue = Uri.UnescapeDataString(split[1]);
-                            if (split[0] == "Content-Type")
+                            try
                             {
-                                httpWebRequest.ContentType = headerValue;
-                                if (postdata.Length > 0)
-                                    httpWebRequest.ContentLength = postdata != null ? postdata.Length : 0;
+                                if (split[0] == "Content-Type")
+                                {
+                                    httpWebRequest.ContentType = headerValue;
+                                    if (postdata.Length > 0)
+                                        httpWebRequest.ContentLength = postdata != null ? postdata.Length : 0;
+                                }
+                                else if (split[0] == "Accept")
+                                {
+                                    httpWebRequest.Accept = headerValue;
+                                }
+                                else
+                                    httpWebRequest.Headers.Add(split[0], headerValue);
                             }
-                            else if (split[0] == "Accept")
+                            catch (ArgumentException excep)
                             {
-                                httpWebRequest.Accept = headerValue;
+                                Console.WriteLine("ERROR: Got bad header \"" + headerPair + "\". Skipping it. " + excep.Message);
                             }
-                            else
-                                httpWebRequest.Headers.Add(split[0], headerValue);
                         }
                     }
 
@@ -119,6 +146,7 @@ namespace RalvaRio
                             {
                                 Console.WriteLine("Exception occurred reporting exception. " + excep2.ToString());
                             }
+                            return;
                         }
                     }
                 }
@@ -126,7 +154,7 @@ namespace RalvaRio
                 //send web request and get response. wait for there to be a connection.
                 try
                 {
-                    WebResponse webresponse = httpWebRequest.GetResponse();
+                    using WebResponse webresponse = httpWebRequest.GetResponse();
                     Stream stream = webresponse.GetResponseStream();
 
                     //this function call will wait until the response stream closes before returning.

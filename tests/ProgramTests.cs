@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace RalvaRio.Tests
@@ -51,7 +52,9 @@ namespace RalvaRio.Tests
         HttpListenerContext Send(string line)
         {
             requestwriter.WriteLine(line);
-            return server.GetContext();
+            Task<HttpListenerContext> context = server.GetContextAsync();
+            Assert.True(context.Wait(10000), line);
+            return context.Result;
         }
 
         static void Answer(HttpListenerContext context, int status, string body)
@@ -84,12 +87,16 @@ namespace RalvaRio.Tests
         [Fact]
         public void GetRelaysHeadersAndAnswersWithTheBody()
         {
-            HttpListenerContext context = Send("1 " + url + "get 5 Accept=text%2Fplain&X-Test=a%20b ");
+            HttpListenerContext context = Send("1 " + url + "get 5 Accept=text%2Fplain&X-Bad=a%0Ab&X-Test=a%20b ");
             Assert.Equal("GET", context.Request.HttpMethod);
             Assert.Equal("text/plain", context.Request.Headers["Accept"]);
             Assert.Equal("a b", context.Request.Headers["X-Test"]);
+            Assert.Null(context.Request.Headers["X-Bad"]);
             Answer(context, 200, "hello");
             Assert.Equal("1 OK " + Base64("hello"), Reply("1"));
+
+            Answer(Send("1 " + url + "again 5  "), 200, "again");
+            Assert.Equal("1 OK " + Base64("again"), Reply("1"));
         }
 
         [Fact]
@@ -118,10 +125,16 @@ namespace RalvaRio.Tests
         public void BadLinesAreReported()
         {
             requestwriter.WriteLine("not a request");
+            requestwriter.WriteLine("6 " + url + "post 5  not-base64");
+            requestwriter.WriteLine("7 not-a-url 5  ");
             Answer(Send("5 " + url + "default -1  "), 200, "served");
             Assert.Equal("5 OK " + Base64("served"), Reply("5"));
+            Answer(Send("8 " + url + "default x  "), 200, "served");
+            Assert.Equal("8 OK " + Base64("served"), Reply("8"));
             AssertPrinted("line doesn't match : not a request");
             AssertPrinted("ERROR: Got bad timeout value");
+            AssertPrinted("ERROR: Got bad post data");
+            AssertPrinted("ERROR: Got bad url");
         }
 
         [Fact]
